@@ -9,8 +9,9 @@ out=$(mktemp)
 bash start.sh > "$out" 2>&1 &
 server=$!
 trap 'kill $server; wait $server; rm -f "$out"' EXIT
-until curl -sf -o /dev/null http://127.0.0.1:8080/default2.aspx; do
-    kill -0 $server 2>/dev/null || { cat "$out"; echo "0 passed, 1 failed"; exit 1; }
+for i in $(seq 300); do
+    curl -sf -o /dev/null http://127.0.0.1:8080/default2.aspx && break
+    kill -0 $server 2>/dev/null || break
     sleep 1
 done
 
@@ -68,5 +69,6 @@ for test in purchase_at_listed_price_mails_the_licence price_mismatch_gives_a_li
     empty_date_expires_a_year_from_today no_sku_sends_nothing_and_logs_nothing unreadable_date_is_logged_and_sends_nothing; do
     if $test; then passed=$((passed + 1)); echo "ok $test"; else failed=$((failed + 1)); echo "FAILED $test"; fi
 done
+[ $failed = 0 ] || cat "$out"
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
