@@ -4,7 +4,7 @@
 # printed and the exception log. Ends with "N passed, N failed".
 set -u
 cd "$(dirname "$0")/.."
-log=src/_4/tools/5/App_Data/exceptions.log
+log=src/LicService/App_Data/exceptions.log
 out=$(mktemp)
 bash start.sh > "$out" 2>&1 &
 server=$!

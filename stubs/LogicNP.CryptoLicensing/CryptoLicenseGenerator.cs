@@ -1,5 +1,5 @@
 // Stand-in for LogicNP CryptoLicensing's licence generator, written from the calls that
-// LicService makes (src/_4/tools/5/default2.aspx.cs); it is not LogicNP's code or format.
+// LicService makes (src/LicService/default2.aspx.cs); it is not LogicNP's code or format.
 // A licence code is base64 of its terms, a dot, then base64 of their RSA-SHA256 signature
 // made with the active profile's private key from the settings file.
 using System;
