@@ -317,8 +317,7 @@ namespace LicService
         {
             MailMessage message = new MailMessage(email_from_address, email_to_address, email_subject, GetEmailBody());
 			message.IsBodyHtml = true;
-			MailAddress address2 = new MailAddress("support@licensing.example");
-			message.CC.Add(address2);
+			message.CC.Add(new MailAddress("support@licensing.example"));
 			
 			SmtpClient smtpClient = new SmtpClient(email_smtp_server, email_smtp_port);
             smtpClient.EnableSsl = email_use_ssl;
